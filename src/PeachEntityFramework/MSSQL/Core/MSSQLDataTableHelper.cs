@@ -6,7 +6,6 @@ using System.Text;
 using PeachClassFramwork.Core;
 using PeachEntityFramework.Core;
 using static PeachEntityFramework.Core.Helpers.DataTableHelper;
-using PeachEntityFramework.MSSQL.ContextGenerator;
 
 namespace PeachEntityFramework.MSSQL.Core
 {
@@ -147,9 +146,8 @@ CREATE TABLE {tableName}
                 // Check if custom precision/scale attributes
                 if (col is PeachDataColumn pcol && pcol.PropertyInfo.Decimal != null)
                     return $"DECIMAL({pcol.PropertyInfo.Decimal.Precision},{pcol.PropertyInfo.Decimal.Scale})";
-                // Without precision metadata decimals become DECIMAL(18,2), so values with more
-                // than 2 decimals are rounded in the temp table.
-                return "DECIMAL(18,2)";
+                // Without precision metadata decimals match the deployed DECIMAL(19, 4).
+                return "DECIMAL(19, 4)";
             }
             if (t == typeof(float)) return "REAL";
             if (t == typeof(double)) return "FLOAT";
@@ -164,8 +162,8 @@ CREATE TABLE {tableName}
         }
 
         /// <summary>
-        /// Schema-field variant of the mapping; its decimal default is DECIMAL(19, 4), not the
-        /// DataColumn variant's (18,2).
+        /// Schema-field variant of the mapping; its decimal default is DECIMAL(19, 4), as the
+        /// DataColumn variant's.
         /// </summary>
         internal static string GetSqlType(SchemaField col)
         {

@@ -38,7 +38,7 @@ namespace PeachEntityFramework.MSSQL.Core.Helpers
 
         private IEnumerable<T> BulkAddRange(BaseTable<T> table, IEnumerable<T> entities)
         {
-            entities.ToList();
+            entities = entities.ToList();
             if (entities.Count() == 0)
                 return entities;
 
@@ -127,7 +127,7 @@ namespace PeachEntityFramework.MSSQL.Core.Helpers
                                 .Select(item => new
                                 {
                                     Property = item,
-                                    Ordinal = reader.GetOrdinal(item.Name)
+                                    Ordinal = reader.GetOrdinal(item.GetCustomAttribute<DbColumnAttribute>()?.Name)
                                 })
                                 .ToList();
 

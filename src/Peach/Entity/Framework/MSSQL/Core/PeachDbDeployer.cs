@@ -61,7 +61,7 @@ namespace Peach.Entity.Framework.MSSQL.Core
 			using (DacPackage package = DacPackage.Load(dacpacPath))
 			{
 				dacServices.Message += (sender, e) => Console.WriteLine($"[DAC]: {e.Message}");
-				dacServices.ProgressChanged += (sender, e) => Console.WriteLine($"[Progress]: {e.Status} {e.Message})");
+				dacServices.ProgressChanged += (sender, e) => Console.WriteLine($"[Progress]: {e.Status} {e.Message}");
 
 				try
 				{
@@ -245,9 +245,10 @@ namespace Peach.Entity.Framework.MSSQL.Core
 				// 3. Identity (Right after null/not null usually)
 				if (col.IsIdentity)
 				{
-					// The seed and increment are always 1 here; IdentitySeed and IdentityIncrement
-					// on the field are not read.
-					parts.Add($"IDENTITY(1,1)");
+					// A blank seed or increment is 1.
+					string seed = string.IsNullOrWhiteSpace(col.IdentitySeed) ? "1" : col.IdentitySeed;
+					string increment = string.IsNullOrWhiteSpace(col.IdentityIncrement) ? "1" : col.IdentityIncrement;
+					parts.Add($"IDENTITY({seed},{increment})");
 				}
 
 				// 4. Default Value

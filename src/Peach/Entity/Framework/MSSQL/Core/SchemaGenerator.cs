@@ -267,7 +267,7 @@ namespace Peach.Entity.Framework.MSSQL.Core
 		/// <summary>
 		/// Reads the schema name off [DbSchema] on an entity class, defaulting to dbo.
 		/// </summary>
-		private static string SchemaOf(Type type)
+		internal static string SchemaOf(Type type)
 		{
 			string declared = type.GetCustomAttribute<DbSchemaAttribute>()?.Name;
 			// A blank or whitespace schema name counts as missing, so it becomes dbo.

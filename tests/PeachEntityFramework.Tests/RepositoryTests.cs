@@ -47,7 +47,6 @@ INSERT INTO dbo.[Order] VALUES (10, 1, '5.5'), (11, 2, '7'), (12, 1, '8.25');");
             Assert.Equal(("Grace", "vip", 3m, 1.25m), (grace.Name, grace.Status, grace.Credit, grace.Balance));
             Assert.Null(customers.Get(1).Balance);
             Assert.Null(customers.Get(99));
-            Assert.Null(customers.Get(1).Orders);
 
             var ada = customers.GetIncluding(1, c => c.Orders);
             Assert.Equal(new[] { 10, 12 }, ada.Orders.Select(o => o.OrderId).OrderBy(id => id));

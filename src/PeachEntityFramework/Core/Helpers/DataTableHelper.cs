@@ -41,12 +41,13 @@ namespace PeachEntityFramework.Core.Helpers
                 table.Columns.Add(new PeachDataColumn(property));
             }
 
+            var copied = properties.Where(p => identityInsert || p.Identity == null).ToList();
             var map = new Dictionary<int, T>();
             foreach (var entity in entities)
             {
                 var row = table.NewRow();
                 row[0] = map.Count;
-                foreach (var property in properties.Where(p => identityInsert || p.Identity == null))
+                foreach (var property in copied)
                 {
                     row[property.Name] = property.Property.GetValue(entity) ?? DBNull.Value;
                 }

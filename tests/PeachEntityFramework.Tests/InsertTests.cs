@@ -1,5 +1,6 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
+using PeachEntityFramework.ContextGenerator.Core.Attributes;
 using PeachEntityFramework.Core;
 using PeachEntityFramework.Core.Helpers;
 using PeachEntityFramework.MSSQL;
@@ -18,6 +19,19 @@ namespace PeachEntityFramework.Tests
             new Customer { Name = "Ada", Credit = 1.5m, Balance = 2.1234m },
             new Customer { Name = "Grace", Status = "vip" }
         };
+
+        [DbTable("Ticket")]
+        private class Ticket
+        {
+            [DbColumn("Code"), PrimaryKey]
+            public string Code { get; set; }
+
+            [DbColumn("Number"), Identity]
+            public int Number { get; set; }
+
+            [DbColumn("Note", DefaultValue = "N'-'"), Unicode]
+            public string Note { get; set; }
+        }
 
         private static (DataTable, Dictionary<int, Customer>, List<System.Reflection.PropertyInfo>) Map()
         {
@@ -41,6 +55,12 @@ namespace PeachEntityFramework.Tests
             Assert.Contains("VALUES (source.[Name], source.[Status], source.[Credit], source.[Balance])", sql);
             Assert.Contains("OUTPUT INSERTED.[Id], INSERTED.[Status],  source.RowID INTO @InsertedIDs([Id], [Status], [RowID]);", sql);
             Assert.Contains("SET T.Id = I.Id", sql);
+
+            // An identity column that is not the key is left to SQL Server too, and a Unicode
+            // column is captured as Unicode.
+            var ticket = InsertHelper<Ticket>.GenerateInsertSql(DataTableHelper.ToDataTableWithMap(new[] { new Ticket { Code = "A" } }, false));
+            Assert.Contains("INSERT ([Code], [Note])", ticket);
+            Assert.Contains("[Note] NVARCHAR(MAX),", ticket);
         }
 
         [Fact]

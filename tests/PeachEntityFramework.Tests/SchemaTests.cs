@@ -32,6 +32,13 @@ namespace PeachEntityFramework.Tests
             public string Text { get; set; }
         }
 
+        [DbView("Typo", SqlDefinition = "CREATE VIEW [dbo].[Typo] AS SELEC 1 AS [Id]")]
+        private class TypoView
+        {
+            [DbColumn("Id")]
+            public int Id { get; set; }
+        }
+
         private static List<Schema> Read() => SchemaGenerator.ReadSchemaFromTypes(new[]
         {
             typeof(Customer), typeof(Order), typeof(Invoice), typeof(CustomerName), typeof(OrderTotal)
@@ -113,6 +120,10 @@ namespace PeachEntityFramework.Tests
             }
             Assert.Contains("<Property Name=\"IdentitySeed\" Value=\"1000\" />", model);
             File.Delete(path);
+
+            // A view the model rejects fails the build instead of leaving the package without it.
+            Assert.ThrowsAny<Exception>(() => PeachDbDeployer.GenerateDacpac(SchemaGenerator.ReadSchemaFromTypes(new[] { typeof(TypoView) }), path));
+            Assert.False(File.Exists(path));
         }
 
         [Fact]

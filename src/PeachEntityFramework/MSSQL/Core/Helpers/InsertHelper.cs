@@ -192,9 +192,9 @@ namespace PeachEntityFramework.MSSQL.Core.Helpers
 
             foreach (var prop in classEntity.PropertyInformation)
             {
-                // Identity primary keys are left out of the INSERT so SQL Server generates them;
+                // Identity columns are left out of the INSERT so SQL Server generates them;
                 // they are collected for the write-back UPDATE.
-                if (prop.PrimaryKey is not null && prop.Identity is not null)
+                if (prop.Identity is not null)
                 {
                     columns.Remove("[" + prop.Name + "]");
                     columnKeyLookup.Add("[" + prop.Name + "]");
@@ -216,7 +216,7 @@ namespace PeachEntityFramework.MSSQL.Core.Helpers
 
             var declareInserted = $@"
 DECLARE @InsertedIDs TABLE (
-{string.Join("\n", mapping.Item3.Select(x => $"[{x.GetCustomAttribute<DbColumnAttribute>()?.Name}] {TypeConvertor.ToSqlDbTypeString(x.PropertyType)},"))}
+{string.Join("\n", mapping.Item3.Select(x => $"[{x.GetCustomAttribute<DbColumnAttribute>()?.Name}] {(x.IsDefined(typeof(Unicode)) ? "N" : "")}{TypeConvertor.ToSqlDbTypeString(x.PropertyType)},"))}
 [RowID] INT
 );";
             

@@ -146,10 +146,10 @@ namespace Peach.Entity.Framework.MSSQL.Core
 					}
 					catch (Exception ex)
 					{
-						// A table that fails to build is logged and skipped, so the package can
-						// still be built without it, and indexes or foreign keys that point at it
-						// may then fail.
+						// A table, view or trigger that fails to build is logged and fails the
+						// package, so no deploy with drop removes the real object for its absence.
 						Console.WriteLine($"{item.CLASS_NAME} broke {ex.Message}");
+						throw;
 					}
 				}
 

@@ -58,7 +58,7 @@ namespace PeachEntityFramework.MSSQL.Core.Helpers
         Server.Log?.GetSession<T>()
     );
             List<int> inserted = new List<int>();
-            var connection = ((QueryProvider)Server).OpenConnection();
+            var connection = Server.OpenConnection();
             try
             {
                 // The temp table, bulk copy and MERGE run in one transaction, so a failure at any
@@ -172,7 +172,7 @@ namespace PeachEntityFramework.MSSQL.Core.Helpers
             }
             finally
             {
-                ((QueryProvider)Server).CloseConnection(connection);
+                Server.CloseConnection(connection);
             }
             return entities.ToList();
         }

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using Peach.Entity.Framework.Core.Core;
 using PeachEntityFramework.ContextGenerator.Core.Attributes;
 using PeachEntityFramework.MSSQL.Core;
-using DbIndex = Peach.Entity.Framework.Core.Core.SchemaIndex;
 
 namespace Peach.Entity.Framework.MSSQL.Core
 {
@@ -174,7 +173,7 @@ namespace Peach.Entity.Framework.MSSQL.Core
 					// An index name already on the table, in any case, is skipped. Since this runs
 					// for every class that maps to the table, the first declaration wins.
 					if (tableSchemaObj.Indexes.Any(i => string.Equals(i.Name, indexAttr.Name, StringComparison.OrdinalIgnoreCase))) continue;
-					tableSchemaObj.Indexes.Add(new DbIndex
+					tableSchemaObj.Indexes.Add(new SchemaIndex
 					{
 						Name = indexAttr.Name,
 						Columns = indexAttr.Columns ?? new string[0],

@@ -48,7 +48,7 @@ namespace PeachEntityFramework.MSSQL.Core.Helpers
             // The "#" prefix makes a session-local temp table, so create, copy, merge and
             // read-back must share this one connection.
             mapping.Item1.TableName = @"#" + TableManager.GetTableName<T>();
-            // 1️⃣ Generate Temporary Table SQL
+            // Generate Temporary Table SQL
             var createTableSql = this.GenerateCreateTableSql(mapping);
 
             string transactionName =

@@ -101,7 +101,7 @@ namespace Peach.Entity.Framework.MSSQL.Core
 							fieldMetaData.DecimalScale = decimalAttr.Scale;
 						}
 
-						// RULE 1: Native C# Generic Check
+						// Native C# Generic Check
 						// We look for any attribute that is a Generic Type Definition of ForeignKeyAttribute<T>
 						var foreignAttrObj = prop.GetCustomAttributes()
 							 .FirstOrDefault(a => a.GetType().IsGenericType &&

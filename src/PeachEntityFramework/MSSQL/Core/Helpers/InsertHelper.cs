@@ -183,9 +183,8 @@ namespace PeachEntityFramework.MSSQL.Core.Helpers
         /// </summary>
         public static string GenerateInsertSql((DataTable, Dictionary<int, T>, List<PropertyInfo>) mapping)
         {
-            var dt = mapping.Item1;
             var classEntity = TableManager.EntityTypeInfo<T>();
-            var columns = dt.Columns.Cast<DataColumn>().Select(c => "[" + c.ColumnName + "]").ToList();
+            var columns = mapping.Item1.Columns.Cast<DataColumn>().Select(c => "[" + c.ColumnName + "]").ToList();
 
             // Remove identity
             List<string> columnKeyLookup = new List<string>();
